@@ -90,8 +90,7 @@ namespace ThridLibray
 
         public static IDevice GetDeviceByKey(string key)
         {
-            IDeviceInfo info = EnumerateDevices().Find(d => d.Key == key);
-            return info == null ? null : new Camera(info.Key);
+            return IsListed(key) ? new Camera(key) : null;
         }
 
         internal static bool IsListed(string key)
