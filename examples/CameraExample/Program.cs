@@ -55,7 +55,6 @@ namespace CameraExample
                 Console.WriteLine("  " + line);
             camera.DisConnectDev();
             Console.WriteLine("connected: {0}", camera.m_bConnected);
-            Environment.Exit(0);
         }
     }
 }

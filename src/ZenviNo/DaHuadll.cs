@@ -110,9 +110,9 @@ namespace ZenviNo
         {
             try
             {
-                // A new mutex is created on every connect. The grab callback and the render thread
-                // both lock it.
-                m_mutex = new Mutex();
+                // The mutex is created on the first connect and kept, so the render thread never
+                // releases one it did not take. The grab callback and the render thread both lock it.
+                if (m_mutex == null) m_mutex = new Mutex();
                 base.ConnectDev();
                 // Any previous session is closed before the device is looked up again. This only
                 // acts when m_bConnected is set.
@@ -139,10 +139,12 @@ namespace ZenviNo
                 // above leaves the flag as it was.
                 m_bConnected = true;//相机已连接
                 // The render thread is started once per instance and runs while m_bShowLoop is
-                // true. Reconnecting does not start a second one.
+                // true. Reconnecting does not start a second one. It is a background thread, so it
+                // does not keep the process alive.
                 if (renderThread == null)
                 {
                     renderThread = new Thread(ShowThread);
+                    renderThread.IsBackground = true;
                     renderThread.Start();
                 }
 
@@ -302,7 +304,7 @@ namespace ZenviNo
                         dispImgCallback(m_Image, 1);
                     }
                 }
-                catch (ArgumentException)
+                catch (Exception)
                 {
                 }
             }
@@ -347,8 +349,7 @@ namespace ZenviNo
 
                     using (IFloatParameter deviceExposureTime = m_dev.ParameterCollection[ParametrizeNameSet.ExposureTime])
                     {
-                        // The value written is m_ExposeTime; the dValue argument is not read.
-                        deviceExposureTime.SetValue(m_ExposeTime);
+                        deviceExposureTime.SetValue(dValue);
                     }
                 }
                 return true;
@@ -386,8 +387,7 @@ namespace ZenviNo
                     }
                     using (IFloatParameter boolParam = m_dev.ParameterCollection[ParametrizeNameSet.GainRaw])
                     {
-                        // The value written is m_Gain; the dValue argument is not read.
-                        boolParam.SetValue(m_Gain);
+                        boolParam.SetValue(dValue);
                     }
                 }   
                 return true;
@@ -537,11 +537,12 @@ namespace ZenviNo
         
         void OnConnectLoss(Object sender, EventArgs e)
         { 
-            // On connection loss the device is disposed and released. Calls made afterwards see a
-            // null device.
+            // On connection loss the device is disposed and released, and the camera is marked
+            // unconnected. Calls made afterwards see a null device, and a reconnect opens it anew.
             m_dev.ShutdownGrab();
             m_dev.Dispose();
             m_dev = null;
+            m_bConnected = false;
         }
         #region 序列化执行的函数
         [OnDeserialized]

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Threading;
@@ -60,9 +61,16 @@ namespace MVVision.Tests
         }
 
         [Fact]
-        public void FramesReachTheCallbackAsTheCameraSentThem()
+        public void FramesReachTheCallbackAsTheCameraSentThemEvenAfterTheCallbackThrew()
         {
             DaHuadll camera = NewCamera(TRIGGER_MODE.INTERNAL);
+            int calls = 0;
+            camera.dispImgCallback = (image, window) =>
+            {
+                if (calls++ == 0)
+                    throw new InvalidOperationException("display failed");
+                Record(image, window);
+            };
             camera.ConnectDev();
             bool signalled = camera.eventWait.WaitOne(5000);
             byte[] frame = NextFrame(5000);
@@ -78,14 +86,17 @@ namespace MVVision.Tests
             DaHuadll camera = NewCamera(TRIGGER_MODE.INTERNAL);
             camera.ConnectDev();
             double dark = NextFrame(5000).Average(b => b);
-            camera.m_ExposeTime = 20000;
-            camera.SetParam();
+            camera.SetExposureTime(20000);
             Drain();
             double exposed = NextFrame(5000).Average(b => b);
-            camera.m_Gain = 2;
-            camera.SetParam();
+            camera.SetGain(2);
             Drain();
             double gained = NextFrame(5000).Average(b => b);
+            camera.m_ExposeTime = 20000;
+            camera.m_Gain = 3;
+            camera.SetParam();
+            Drain();
+            double stored = NextFrame(5000).Average(b => b);
             camera.m_TrigerMode = (int)TRIGGER_MODE.HARDWARE;
             camera.SetParam();
             Drain();
@@ -93,6 +104,7 @@ namespace MVVision.Tests
             camera.DisConnectDev();
             Assert.True(exposed > dark, exposed + " > " + dark);
             Assert.True(gained > exposed, gained + " > " + exposed);
+            Assert.True(stored > gained, stored + " > " + gained);
             Assert.Null(unasked);
             Assert.True(camera.SetFramerate(30));
         }
@@ -140,7 +152,7 @@ namespace MVVision.Tests
         }
 
         [Fact]
-        public void DisconnectStopsTheFrames()
+        public void DisconnectStopsTheFramesAndLeavesNoThreadThatKeepsTheProcessAlive()
         {
             DaHuadll camera = NewCamera(TRIGGER_MODE.INTERNAL);
             camera.ConnectDev();
@@ -149,6 +161,8 @@ namespace MVVision.Tests
             Drain();
             Assert.False(camera.m_bConnected);
             Assert.Null(NextFrame(300));
+            FieldInfo renderThread = typeof(DaHuadll).GetField("renderThread", BindingFlags.NonPublic | BindingFlags.Instance);
+            Assert.True(((Thread)renderThread.GetValue(camera)).IsBackground);
         }
 
         [Fact]
@@ -200,17 +214,13 @@ namespace MVVision.Tests
             camera.ConnectDev();
             Assert.NotNull(NextFrame(5000));
             Plug("");
-            Assert.True(SpinWait.SpinUntil(() => !camera.CaptureImage(true), 5000));
+            Assert.True(SpinWait.SpinUntil(() => !camera.m_bConnected, 5000));
             string pane = PaneText();
             Assert.False(camera.CaptureImage(true));
             Assert.Contains("相机未连接", PaneText().Substring(pane.Length));
             Drain();
 
             Plug("Dahua,A7200MG,SN001");
-            string log = LogText();
-            camera.ConnectDev();
-            Assert.False(camera.m_bConnected);
-            Assert.Contains("Device is invalid", LogText().Substring(log.Length));
             camera.ConnectDev();
             bool connected = camera.m_bConnected;
             byte[] frame = NextFrame(5000);
