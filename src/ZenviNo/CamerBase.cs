@@ -50,9 +50,9 @@ namespace ZenviNo
         protected float _Gain;
         #endregion
         #region 构造函数
-        protected CamerBase(DeviceType _DeviceType)
+        protected CamerBase(DeviceType deviceType)
         {
-            m_DeviceType = _DeviceType;
+            m_DeviceType = deviceType;
             CreateRuntimeState(new StreamingContext());
         }
         /// <summary>

@@ -57,8 +57,8 @@ namespace ZenviNo
         }
         #endregion
         #region 构造函数
-        public DaHuadll(DeviceType _DeviceType)
-            : base(_DeviceType)
+        public DaHuadll(DeviceType deviceType)
+            : base(deviceType)
         {
         }
         #endregion
@@ -66,9 +66,9 @@ namespace ZenviNo
         /// <summary>
         /// 搜索远程的相机
         /// </summary>
-        public static void SearchCameras(out List<CamInfo> m_CamInfoList)
+        public static void SearchCameras(out List<CamInfo> camInfoList)
         {
-            m_CamInfoList = new List<CamInfo>();
+            camInfoList = new List<CamInfo>();
             try
             {
                 List<IDeviceInfo> devs = Enumerator.EnumerateDevices();
@@ -76,16 +76,15 @@ namespace ZenviNo
                 {
                     foreach (IDeviceInfo dev in devs)
                     {
-                        CamInfo _caminfo = new CamInfo();
-                        _caminfo.m_CamName = dev.Vendor;
-                        _caminfo.m_SerialNO = "DaHua" + dev.SerialNumber;
-                        _caminfo.m_UniqueName = "DaHua" + dev.Model;
-                        _caminfo.m_CamName = dev.Vendor;
-                        _caminfo.m_Manufacturer = dev.Key;
+                        CamInfo camInfo = new CamInfo();
+                        camInfo.m_CamName = dev.Vendor;
+                        camInfo.m_SerialNO = "DaHua" + dev.SerialNumber;
+                        camInfo.m_UniqueName = "DaHua" + dev.Model;
+                        camInfo.m_Manufacturer = dev.Key;
                         // Only devices whose vendor contains "Dahua" (case-sensitive) are listed.
                         // The serial and model get a "DaHua" prefix.
-                        if (_caminfo.m_CamName.Contains("Dahua"))
-                            m_CamInfoList.Add(_caminfo);
+                        if (camInfo.m_CamName.Contains("Dahua"))
+                            camInfoList.Add(camInfo);
                     }
                 }
                 else
