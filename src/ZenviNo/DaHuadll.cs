@@ -242,22 +242,20 @@ namespace ZenviNo
                     IGrabbedRawData rawData = m_frameList.ElementAt(m_frameList.Count - 1);
                     m_frameList.Clear();
                     m_mutex.ReleaseMutex();
-                    bool isMono = true;
+                    bool convertToRgb = true;
 
                     // Mono8 frames skip conversion. They are copied byte for byte and wrapped as a
                     // single-channel image. Every other pixel format goes through RGBFactory.ToRGB
                     // and becomes an interleaved "bgr" image.
                     if (rawData.PixelFmt == GvspPixelType.GVSP_PIX_MONO8)
                     {
-                        isMono = false;
+                        convertToRgb = false;
                     }
-                    int bufForDriver;
                     // The buffer size comes from RGBFactory for the frame's width and height. The
                     // same size is passed to ToRGB as the buffer length.
-                    bufForDriver = RGBFactory.EncodeLen(rawData.Width, rawData.Height, true);
-                    IntPtr bufForDrawing;
-                    bufForDrawing = Marshal.AllocHGlobal(bufForDriver);
-                    if (isMono)
+                    int bufSize = RGBFactory.EncodeLen(rawData.Width, rawData.Height, true);
+                    IntPtr bufForDrawing = Marshal.AllocHGlobal(bufSize);
+                    if (convertToRgb)
                     {
                         RGBFactory.ToRGB(rawData.Image, 
                             rawData.Width, 
@@ -265,13 +263,13 @@ namespace ZenviNo
                             true, 
                             rawData.PixelFmt,
                             bufForDrawing,
-                            bufForDriver);
+                            bufSize);
                     }
                     else
                     {
                         Marshal.Copy(rawData.Image, 0, bufForDrawing,  rawData.ImageSize);  
                     }
-                     if (isMono)
+                     if (convertToRgb)
                     {
                         m_Image.GenImageInterleaved(bufForDrawing,
                             "bgr",
