@@ -382,9 +382,9 @@ namespace ZenviNo
                         UI_Out.M_instance.Output("设置增益失败", Color.Red);
                         return false;
                     }
-                    using (IFloatParameter boolParam = m_dev.ParameterCollection[ParametrizeNameSet.GainRaw])
+                    using (IFloatParameter gainParam = m_dev.ParameterCollection[ParametrizeNameSet.GainRaw])
                     {
-                        boolParam.SetValue(dValue);
+                        gainParam.SetValue(dValue);
                     }
                 }   
                 return true;
@@ -409,9 +409,9 @@ namespace ZenviNo
                                  return false;
                              }
 
-                             using (IEnumParameter boolParam = m_dev.ParameterCollection[ParametrizeNameSet.TriggerMode])
+                             using (IEnumParameter triggerModeParam = m_dev.ParameterCollection[ParametrizeNameSet.TriggerMode])
                              {
-                                 boolParam.SetValue("Off");
+                                 triggerModeParam.SetValue("Off");
                              }
                          }
                         break;
@@ -480,7 +480,6 @@ namespace ZenviNo
         {
             try
             {
-                bool b = false;
                 if (byHand)
                 {
                    
@@ -497,8 +496,7 @@ namespace ZenviNo
                         m_dev.ExecuteSoftwareTrigger();
                     }
                     
-                    b = SetTriggerMode(mode);
-                    return b;
+                    return SetTriggerMode(mode);
                 }
                 else
                 {
@@ -543,19 +541,19 @@ namespace ZenviNo
         }
         #region 序列化执行的函数
         [OnDeserialized]
-        internal void OnDeSerializingMethod(StreamingContext context)
+        internal void OnDeserializedMethod(StreamingContext context)
         {
             // m_dev is not serialized, so after deserialization it is looked up again by the key
             // stored in m_ExtInfo.
             this.FindCBySN(m_ExtInfo);
         }
-        public void FindCBySN(string Ctemp)
+        public void FindCBySN(string key)
         {
             try
             {
-                List<IDeviceInfo> devs = Enumerator.EnumerateDevices();
+                Enumerator.EnumerateDevices();
                 // Exceptions are swallowed here, which leaves m_dev as it was.
-                m_dev = Enumerator.GetDeviceByKey(Ctemp);
+                m_dev = Enumerator.GetDeviceByKey(key);
             }
             catch
             {
