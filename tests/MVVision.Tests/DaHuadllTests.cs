@@ -15,7 +15,7 @@ using ZenviNo;
 namespace MVVision.Tests
 {
     /// <summary>
-    /// One test a job of DaHuadll, on the simulated camera of stubs/ThridLibray. The tests set
+    /// Tests of DaHuadll, one for each task, on the simulated camera of stubs/ThridLibray. The tests set
     /// THRIDLIBRAY_CAMERAS themselves, so they stay in one class and do not run in parallel.
     /// </summary>
     public class DaHuadllTests
